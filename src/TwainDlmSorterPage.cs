@@ -211,6 +211,16 @@ namespace CaptureNET.SorterPages
 		public override void Shutdown()
 		{
 			shutdownCalled = true;
+			isClosing = true;
+
+			TWAIN.STS conditionCode;
+			string szData;
+			string szStatusDesc = "";
+
+			// Unlike in StartScan, the window handle is appended as the third field of the
+			// user-interface data. It is read before Close, which disposes the page.
+			szData = "0,0,";
+			szData += this.Handle.ToString();
 
 			// Close must run on the UI thread, so calls from other threads are marshalled through
 			// Invoke.
@@ -224,14 +234,6 @@ namespace CaptureNET.SorterPages
 				Close();
 			}
 
-			TWAIN.STS conditionCode;
-			string szData;
-			string szStatusDesc = "";
-
-			// Unlike in StartScan, the window handle is appended as the third field of the
-			// user-interface data.
-			szData = "0,0,";
-			szData += this.Handle.ToString();
 			conditionCode = twainToolkit.Send("DG_CONTROL", "DAT_USERINTERFACE", "MSG_DISABLEDS", ref szData, ref szStatusDesc);
 			if (conditionCode != TWAIN.STS.SUCCESS)
 			{
