@@ -80,12 +80,12 @@ namespace TWAINWorkingGroupToolkit
 		{
 			if (a_szMsg == "MSG_OPENDS")
 			{
-				string dir = Path.Combine(Root, a_szData);
-				if (!File.Exists(Path.Combine(dir, "source.txt")))
+				string file = Path.Combine(Root, a_szData, "source.txt");
+				if (!File.Exists(file))
 					return TWAIN.STS.NODS;
-				string[] lines = File.ReadAllLines(Path.Combine(dir, "source.txt"));
+				string[] lines = File.ReadAllLines(file);
 				m_caps = lines.Skip(1).ToDictionary(l => l.Split(',')[0]);
-				m_szSourceDir = dir;
+				m_szSourceDir = Path.GetDirectoryName(file);
 				a_szData = lines[0];
 				return TWAIN.STS.SUCCESS;
 			}
