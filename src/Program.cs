@@ -22,12 +22,20 @@ namespace CaptureNET
 				Print("ScanInfo", success, message, make, model, serialNumber, apiVersion, release, osVersion);
 			WscEvents.StartScan += (sender, success, message) => Print("StartScan", success, message);
 			WscEvents.StopScan += (sender, success, message) => Print("StopScan", success, message);
-			WscEvents.Shutdown += (sender, success, message) => Print("Shutdown", success, message);
+			WscEvents.Shutdown += (sender, success, message) =>
+			{
+				Print("Shutdown", success, message);
+				Application.ExitThread();
+			};
 			WscEvents.ScanItemReady += (sender, item) => Print("ScanItemReady", item.m_nItemNum, item.m_nSequenceNum,
 				item.m_strMicrLine, item.m_pBWFrontImgBuf?.Length, item.m_pBWBackImgBuf?.Length);
 
 			page.Load += (sender, e) => new Thread(() => ReadCommands(page)) { IsBackground = true }.Start();
-			Application.Run(page);
+			// The program ends when the page closes, and again after the Shutdown event: a message box
+			// that Shutdown shows after Close can take the first quit.
+			page.FormClosed += (sender, e) => Application.ExitThread();
+			page.Show();
+			Application.Run();
 		}
 
 		private static void Print(string name, params object[] args)

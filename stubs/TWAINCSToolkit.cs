@@ -111,6 +111,8 @@ namespace TWAINWorkingGroupToolkit
 					new Thread(() => Feed(sides)) { IsBackground = true }.Start();
 					return TWAIN.STS.SUCCESS;
 				case "MSG_DISABLEDS":
+					if (!m_feeding)
+						return TWAIN.STS.SEQERROR;
 					m_feeding = false;
 					return TWAIN.STS.SUCCESS;
 			}
