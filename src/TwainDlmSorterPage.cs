@@ -234,10 +234,12 @@ namespace CaptureNET.SorterPages
 				Close();
 			}
 
-			conditionCode = twainToolkit.Send("DG_CONTROL", "DAT_USERINTERFACE", "MSG_DISABLEDS", ref szData, ref szStatusDesc);
+			// A source that was never opened has nothing to disable.
+			conditionCode = tkOpenBool ? twainToolkit.Send("DG_CONTROL", "DAT_USERINTERFACE", "MSG_DISABLEDS", ref szData, ref szStatusDesc) : TWAIN.STS.SUCCESS;
 			if (conditionCode != TWAIN.STS.SUCCESS)
 			{
-				MessageBox.Show("DAT_USERINTERFACE-MSG_ENABLEDS failed. sts=" + conditionCode.ToString() + " -- szStatus=" + szStatusDesc);
+				MessageBox.Show("DAT_USERINTERFACE-MSG_DISABLEDS failed. sts=" + conditionCode.ToString() + " -- szStatus=" + szStatusDesc);
+				WscEvents.ShutdownEvent(this, false, "DAT_USERINTERFACE-MSG_DISABLEDS failed. sts=" + conditionCode.ToString() + " -- szStatus=" + szStatusDesc);
 				return;
 			}
 

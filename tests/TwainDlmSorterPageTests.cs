@@ -129,6 +129,20 @@ namespace CaptureNET.Tests
 			Assert.Equal("Shutdown True", s_events.Last());
 		}
 
+		[Fact]
+		public void Shutdown_BeforeAScan_ReportsTheRefusedDisable()
+		{
+			Init();
+			// The page shows a message box first: close it once it is up.
+			using (Timer timer = new Timer { Interval = 200 })
+			{
+				timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(form => form != m_page).ToList().ForEach(form => form.Close());
+				timer.Start();
+				m_page.Shutdown();
+			}
+			Assert.Equal("Shutdown False", s_events.Last());
+		}
+
 		[Theory]
 		[InlineData(null, null, "No TWAIN drivers are installed.")]
 		[InlineData(Identity, "ICAP_XFERMECH,TWON_ONEVALUE,TWTY_UINT16,0", "Could not set the indicator capability.")]
@@ -140,12 +154,17 @@ namespace CaptureNET.Tests
 			Assert.StartsWith("Init False Initialize Error: " + reason, s_events.Last());
 		}
 
-		[Fact]
-		public void Start_BeforeInit_ReportsFailure()
+		[Theory]
+		[InlineData(true, "Start False")]
+		[InlineData(false, "Shutdown True")]
+		public void BeforeInit_StartFailsAndShutdownCloses(bool start, string expected)
 		{
 			m_page = new TwainDlmSorterPage();
-			m_page.StartScan();
-			Assert.Equal(new[] { "Start False" }, s_events);
+			if (start)
+				m_page.StartScan();
+			else
+				m_page.Shutdown();
+			Assert.Equal(new[] { expected }, s_events);
 		}
 	}
 }
