@@ -322,6 +322,8 @@ namespace CaptureNET.SorterPages
 				evt.m_pBWBackImgBuf = BmpToByteArray(a_bitmap);
 				itemArgsList[(itemArgsList.Count - 1)] = evt;
 				WscEvents.OnScanItemReady(this, evt);
+				// The item is complete and reported, so the list keeps no image once it is handed on.
+				itemArgsList.Clear();
 
 				isFrontImg = true;
 			}

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 using CaptureNET.SorterPages;
@@ -110,6 +111,8 @@ namespace CaptureNET.Tests
 				Assert.Equal(signature, item.m_pBWFrontImgBuf.Take(4));
 				Assert.Equal(signature, item.m_pBWBackImgBuf.Take(4));
 			}
+			// Reported items are not kept.
+			Assert.Empty((System.Collections.IList)typeof(TwainDlmSorterPage).GetField("itemArgsList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_page));
 		}
 
 		[Fact]
