@@ -226,8 +226,7 @@ namespace CaptureNET.SorterPages
 			// Invoke.
 			if (InvokeRequired)
 			{
-				CloseDelegate code_scanned_delegate = new CloseDelegate(Del_Close);
-				this.Invoke(code_scanned_delegate, new object[] { });
+				this.Invoke(new CloseDelegate(Del_Close));
 			}
 			else
 			{
