@@ -297,7 +297,7 @@ namespace CaptureNET.SorterPages
 			// Sides arrive alternately, so every odd call is taken as a front and every even one
 			// as a back. A missed or extra side shifts the pairing for every later item until
 			// StartScan resets the flag.
-			if (isFrontImg == true)
+			if (isFrontImg)
 			{
 				itemNum++;
 
@@ -317,9 +317,9 @@ namespace CaptureNET.SorterPages
 			{
 				// The back side completes the item created by the preceding front call, and only
 				// then is the item raised. A front with no following back is never reported.
-				ScanItemReadyEventArgs evt = itemArgsList[(itemArgsList.Count - 1)];
+				ScanItemReadyEventArgs evt = itemArgsList[itemArgsList.Count - 1];
 				evt.m_pBWBackImgBuf = BmpToByteArray(a_bitmap);
-				itemArgsList[(itemArgsList.Count - 1)] = evt;
+				itemArgsList[itemArgsList.Count - 1] = evt;
 				WscEvents.OnScanItemReady(this, evt);
 				// The item is complete and reported, so the list keeps no image once it is handed on.
 				itemArgsList.Clear();
